@@ -1,7 +1,6 @@
 #nullable enable
 using System.Diagnostics;
 using System.IO;
-using System.Windows.Threading;
 using NAudio.Wave;
 
 namespace DSDPlayerWpf;

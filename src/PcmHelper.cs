@@ -1,3 +1,5 @@
+using NAudio.Wave;
+
 namespace DSDPlayerWpf;
 
 /// <summary>
@@ -51,5 +53,26 @@ internal static class PcmHelper
                     break;
                 }
         }
+    }
+
+    /// <summary>
+    /// Runs <paramref name="process"/>(channel, sample) over the left and right samples of
+    /// every whole frame in the buffer and writes the results back in place.
+    /// </summary>
+    public static void ProcessFrames(byte[] buf, int offset, int count, WaveFormat format,
+                                     Func<int, float, float> process)
+    {
+        int bits = format.BitsPerSample;
+        int bytesPerSample = bits / 8;
+        int blockAlign = bytesPerSample * format.Channels;
+        if (blockAlign == 0) return;
+        int channels = Math.Min(2, format.Channels);
+
+        for (int idx = offset; idx + blockAlign <= offset + count; idx += blockAlign)
+            for (int ch = 0; ch < channels; ch++)
+            {
+                int sIdx = idx + ch * bytesPerSample;
+                WriteSample(buf, sIdx, bits, process(ch, ReadSample(buf, sIdx, bits)));
+            }
     }
 }
