@@ -63,7 +63,7 @@ namespace DSDPlayerWpf
         {
             try
             {
-                var url = "https://lrclib.net/api/get"
+                var url = (Environment.GetEnvironmentVariable("LRCLIB_URL") ?? "https://lrclib.net") + "/api/get"
                         + $"?track_name={Uri.EscapeDataString(title  ?? "")}"
                         + $"&artist_name={Uri.EscapeDataString(artist ?? "")}"
                         + (string.IsNullOrWhiteSpace(album) ? "" : $"&album_name={Uri.EscapeDataString(album)}")
@@ -83,7 +83,7 @@ namespace DSDPlayerWpf
             // Try the search endpoint (less precise but more lenient)
             try
             {
-                var url = "https://lrclib.net/api/search"
+                var url = (Environment.GetEnvironmentVariable("LRCLIB_URL") ?? "https://lrclib.net") + "/api/search"
                         + $"?track_name={Uri.EscapeDataString(title  ?? "")}"
                         + $"&artist_name={Uri.EscapeDataString(artist ?? "")}";
 
@@ -159,7 +159,7 @@ namespace DSDPlayerWpf
 
             try
             {
-                var url = $"https://api.lyrics.ovh/v1/{Uri.EscapeDataString(artist)}/{Uri.EscapeDataString(title)}";
+                var url = $"{Environment.GetEnvironmentVariable("LYRICS_OVH_URL") ?? "https://api.lyrics.ovh"}/v1/{Uri.EscapeDataString(artist)}/{Uri.EscapeDataString(title)}";
                 var res = await Http.GetAsync(url, token);
                 if (res.IsSuccessStatusCode)
                 {

@@ -11,6 +11,7 @@ internal static class Program
     private static async Task<int> Main(string[] args)
     {
         CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+        if (args.FirstOrDefault() == "lyrics") return await Lyrics(args);
 
         var engine = new PlaybackEngine();
         string? file = null;
@@ -90,6 +91,25 @@ internal static class Program
         return exitCode;
     }
 
+    /// <summary>lyrics &lt;title&gt; &lt;artist&gt; [album] [seconds]: prints the lyrics found, synced or plain.</summary>
+    private static async Task<int> Lyrics(string[] args)
+    {
+        if (args.Length is < 3 or > 5 || !double.TryParse(args.ElementAtOrDefault(4) ?? "0", out double seconds))
+            return Usage();
+
+        var result = await LyricsService.FetchAsync(args[1], args[2], args.ElementAtOrDefault(3) ?? "", seconds);
+        if (!result.Found)
+        {
+            Console.WriteLine($"Error: {result.Error}");
+            return 1;
+        }
+        Console.WriteLine($"Source: {result.Source}");
+        if (!result.IsSynced) Console.WriteLine(result.PlainText);
+        else foreach (var line in result.Lines)
+            Console.WriteLine($"[{(int)line.Seconds / 60:00}:{line.Seconds % 60:00.00}] {line.Text}");
+        return 0;
+    }
+
     /// <summary>Runs one typed command; false when it ends the program.</summary>
     private static async Task<bool> RunCommand(PlaybackEngine engine, string line)
     {
@@ -119,6 +139,7 @@ internal static class Program
         Console.WriteLine("""
             DSDPlayer <file> [--start S] [--volume V] [--speed R] [--eq NAME] [--subsonic HZ] [--declick S]
                              [--hum HZ] [--harmonics N] [--hiss R] [--gate DB] [--azimuth N]
+            DSDPlayer lyrics <title> <artist> [album] [seconds]
             """);
         Console.WriteLine("EQ curves (--eq):");
         foreach (var curve in VinylEqCurve.AllCurves) Console.WriteLine($"  {curve.Name}  ({curve.Era}) {curve.Description}");
