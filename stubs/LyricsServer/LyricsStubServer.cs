@@ -78,7 +78,7 @@ public static class LyricsStubServer
     private static List<Track> Tracks(string folder) =>
         Directory.GetFiles(folder)
             .Where(f => f.EndsWith(".lrc") || f.EndsWith(".txt"))
-            .GroupBy(Path.GetFileNameWithoutExtension, StringComparer.OrdinalIgnoreCase)
+            .GroupBy(f => Path.GetFileNameWithoutExtension(f), StringComparer.OrdinalIgnoreCase)
             .Select(g => (name: g.Key.Split(" - ", 2),
                           lrc: g.Where(f => f.EndsWith(".lrc")).Select(File.ReadAllText).FirstOrDefault(),
                           txt: g.Where(f => f.EndsWith(".txt")).Select(File.ReadAllText).FirstOrDefault()))
