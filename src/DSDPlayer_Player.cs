@@ -300,6 +300,7 @@ internal sealed class PlaybackEngine : IDisposable
         }
 
         _cts               = new CancellationTokenSource();
+        var token          = _cts.Token;   // Stop()가 _cts를 비운 뒤에도 이 재생의 취소를 봄
         _ffmpegStartSeconds = startSeconds;
 
         var (outRate, outBits) = ProbeOutputFormat();
@@ -399,22 +400,27 @@ internal sealed class PlaybackEngine : IDisposable
                 }
                 while (!_cts.IsCancellationRequested && _ffmpegBuffer?.BufferedBytes > 0)
                     await Task.Delay(50, _cts.Token);
+                if (!token.IsCancellationRequested && CurrentState == State.Playing)
+                {
+                    CurrentState = State.Stopped;   // 네이티브 모드의 PlaybackStopped처럼 끝에서 정지
+                    StateChanged?.Invoke(CurrentState);
+                }
             }
             catch (OperationCanceledException) { }
             catch { }
             finally { try { pcmStream.Dispose(); } catch { } }
-        }, _cts.Token);
+        }, token);
 
         // 250ms 버퍼가 쌓이면 즉시 재생.
         // 불필요한 추가 대기는 모두 재생 시작 지연으로 직결되어 UX에 해로움.
         int minBufferBytes = waveFmt.AverageBytesPerSecond / 4;
-        for (int i = 0; i < 600 && !_cts.IsCancellationRequested; i++)
+        for (int i = 0; i < 600 && !token.IsCancellationRequested; i++)
         {
             if (_ffmpegBuffer.BufferedBytes >= minBufferBytes) break;
-            await Task.Delay(10, _cts.Token);
+            try { await Task.Delay(10, token); } catch (OperationCanceledException) { return; }
         }
 
-        if (_cts.IsCancellationRequested || _ffmpegBuffer.BufferedBytes == 0) return;
+        if (token.IsCancellationRequested || _ffmpegBuffer.BufferedBytes == 0) return;
 
         _waveOut = new WaveOutEvent { DesiredLatency = 400, Volume = _volume };
         _waveOut.Init(_vuProvider);   // 체인을 거친 필터 Provider를 WaveOutEvent에 공급

@@ -54,8 +54,6 @@ internal static class Program
 
         var input = Task.Run(Console.In.ReadLine);
         var nextStatus = DateTime.UtcNow;
-        var lastMove = DateTime.UtcNow;
-        double lastElapsed = -1;
         while (exitCode == 0 && engine.CurrentState != PlaybackEngine.State.Stopped)
         {
             if (input.IsCompleted)
@@ -69,19 +67,10 @@ internal static class Program
                 }
             }
 
-            // ffmpeg mode stays Playing after its audio runs out: end when the time stands still.
-            double elapsed = engine.ElapsedSeconds;
-            if (engine.CurrentState != PlaybackEngine.State.Playing || !engine.AudioFlowing || elapsed != lastElapsed)
-            {
-                lastElapsed = elapsed;
-                lastMove = DateTime.UtcNow;
-            }
-            else if (DateTime.UtcNow - lastMove > TimeSpan.FromSeconds(2)) break;
-
             if (engine.CurrentState == PlaybackEngine.State.Playing && DateTime.UtcNow >= nextStatus)
             {
                 var (left, right) = engine.GetPeaks();
-                Console.WriteLine($"{elapsed:F1}s / {engine.TotalSeconds:F1}s  L {left:F2}  R {right:F2}");
+                Console.WriteLine($"{engine.ElapsedSeconds:F1}s / {engine.TotalSeconds:F1}s  L {left:F2}  R {right:F2}");
                 nextStatus = DateTime.UtcNow.AddSeconds(1);
             }
             await Task.Delay(50);

@@ -25,24 +25,24 @@ internal sealed class VinylEqProvider : IWaveProvider
 
         _sectionsL = new FilterSection[]
         {
-            new FilterSection(targetCurve.Tau1, f.Tau1, fs),
-            new FilterSection(f.Tau2, targetCurve.Tau2, fs),
-            new FilterSection(targetCurve.Tau3, f.Tau3, fs)
+            new FilterSection(f.Tau1, targetCurve.Tau1, fs),
+            new FilterSection(targetCurve.Tau2, f.Tau2, fs),
+            new FilterSection(f.Tau3, targetCurve.Tau3, fs)
         };
 
         _sectionsR = new FilterSection[]
         {
-            new FilterSection(targetCurve.Tau1, f.Tau1, fs),
-            new FilterSection(f.Tau2, targetCurve.Tau2, fs),
-            new FilterSection(targetCurve.Tau3, f.Tau3, fs)
+            new FilterSection(f.Tau1, targetCurve.Tau1, fs),
+            new FilterSection(targetCurve.Tau2, f.Tau2, fs),
+            new FilterSection(f.Tau3, targetCurve.Tau3, fs)
         };
 
         // Normalize the gain so that the correction is unity at 1 kHz.
         double omega = 2 * Math.PI * 1000.0;
         double gainRiaaCurve = 1.0;
-        gainRiaaCurve *= SectionGainAtFreq(targetCurve.Tau1, f.Tau1, omega);
-        gainRiaaCurve *= SectionGainAtFreq(f.Tau2, targetCurve.Tau2, omega);
-        gainRiaaCurve *= SectionGainAtFreq(targetCurve.Tau3, f.Tau3, omega);
+        gainRiaaCurve *= SectionGainAtFreq(f.Tau1, targetCurve.Tau1, omega);
+        gainRiaaCurve *= SectionGainAtFreq(targetCurve.Tau2, f.Tau2, omega);
+        gainRiaaCurve *= SectionGainAtFreq(f.Tau3, targetCurve.Tau3, omega);
         _gainNormalize = (float)(1.0 / gainRiaaCurve);
     }
 

@@ -76,8 +76,8 @@ public class EngineTests
         await Task.Delay(500);
         Assert.True(engine.AudioFlowing);
         Assert.InRange(engine.GetPeaks().left, 0.45, 0.55);
-        Assert.InRange(await ElapsedWhenAudioRunsOut(engine), 0.98, 1.05);
-        Assert.Equal(Playing, engine.CurrentState);
+        await WaitFor(() => engine.CurrentState == Stopped);   // stops by itself at the end of the audio
+        Assert.InRange(engine.ElapsedSeconds, 0.98, 1.05);
         File.Delete(wav);
         File.Delete(wv);
     }
@@ -117,6 +117,24 @@ public class EngineTests
         await WaitFor(() => engine.ElapsedSeconds > 2.5);
         engine.Stop();
         Assert.Equal(Stopped, engine.CurrentState);
+
+        // Stop while ffmpeg playback is still buffering: an ffmpeg that sends a header, then stalls.
+        string dir = Directory.CreateTempSubdirectory("dsdplayer-test-").FullName;
+        string ffmpeg = Path.Combine(dir, "ffmpeg");
+        File.WriteAllText(ffmpeg, "#!/bin/sh\nprintf 'data\\377\\377\\377\\377\\0\\0\\0\\0'\nexec sleep 30\n");
+        Process.Start("chmod", ["+x", ffmpeg]).WaitForExit();
+        string? path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", dir + Path.PathSeparator + path);
+        try
+        {
+            var play = engine.PlayAsync(Path.ChangeExtension(wav, ".wv"));
+            await Task.Delay(1000);
+            engine.Stop();
+            await play;   // ends quietly, throws nothing
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Assert.Equal(Stopped, engine.CurrentState);
+        Directory.Delete(dir, true);
         File.Delete(wav);
     }
 

@@ -37,7 +37,8 @@ public class FilterTests
         var columbia = VinylEqCurve.AllCurves.Single(c => c.Name == "Columbia LP");
         double bassAgainst1k = Signal.Gain(p => new VinylEqProvider(p, columbia), 100, amplitude: 0.2)
                              / Signal.Gain(p => new VinylEqProvider(p, columbia), 1000, amplitude: 0.2);
-        Assert.True(Math.Abs(20 * Math.Log10(bassAgainst1k)) > 1.0, $"bass against 1 kHz: {bassAgainst1k}");
+        // A Columbia LP decoded with RIAA has about 1.4 dB too much bass against 1 kHz: the curve takes it off.
+        Assert.InRange(20 * Math.Log10(bassAgainst1k), -1.6, -1.3);
     }
 
     [Fact]
