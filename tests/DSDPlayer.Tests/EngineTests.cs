@@ -4,7 +4,7 @@ using static DSDPlayerWpf.PlaybackEngine.State;
 
 namespace DSDPlayerWpf.Tests;
 
-/// <summary>Runs alone: one of its tests takes ffmpeg off PATH.</summary>
+/// <summary>Runs alone: two of its tests change PATH to take ffmpeg off it or put a stalling one first.</summary>
 [CollectionDefinition(nameof(EngineTests), DisableParallelization = true)]
 public class EngineCollection { }
 
@@ -20,21 +20,6 @@ public class EngineTests
             Assert.True(DateTime.UtcNow < deadline, "timed out");
             await Task.Delay(20);
         }
-    }
-
-    /// <summary>Waits until the elapsed time has stood still for 300 ms (the audio ran out) and returns it.</summary>
-    private static async Task<double> ElapsedWhenAudioRunsOut(PlaybackEngine engine)
-    {
-        double last = -1;
-        await WaitFor(() =>
-        {
-            double now = engine.ElapsedSeconds;
-            bool still = now > 0 && now == last;
-            last = now;
-            Thread.Sleep(300);
-            return still;
-        });
-        return last;
     }
 
     [Fact]
@@ -90,7 +75,8 @@ public class EngineTests
 
         await engine.PlayAsync(wav);
         Assert.Equal(192000, engine.OutputSampleRate);
-        Assert.InRange(await ElapsedWhenAudioRunsOut(engine), 0.98, 1.05);
+        await WaitFor(() => engine.CurrentState == Stopped);
+        Assert.InRange(engine.ElapsedSeconds, 0.98, 1.05);
         File.Delete(wav);
     }
 
