@@ -478,7 +478,7 @@ internal sealed class PlaybackEngine : IDisposable
                 }
             }
         }
-        throw new TimeoutException($"No audio data from ffmpeg within {30}s.");
+        throw new TimeoutException("No audio data from ffmpeg within 30s.");
     }
 
     public (float left, float right) GetPeaks() => _vuProvider?.GetAndResetPeaks() ?? (0, 0);

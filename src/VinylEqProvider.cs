@@ -21,29 +21,29 @@ internal sealed class VinylEqProvider : IWaveProvider
     {
         _source = source;
         double fs = source.WaveFormat.SampleRate;
-        var f = VinylEqCurve.RIAA;
+        var riaa = VinylEqCurve.RIAA;
 
         _sectionsL = new FilterSection[]
         {
-            new FilterSection(f.Tau1, targetCurve.Tau1, fs),
-            new FilterSection(targetCurve.Tau2, f.Tau2, fs),
-            new FilterSection(f.Tau3, targetCurve.Tau3, fs)
+            new FilterSection(riaa.Tau1, targetCurve.Tau1, fs),
+            new FilterSection(targetCurve.Tau2, riaa.Tau2, fs),
+            new FilterSection(riaa.Tau3, targetCurve.Tau3, fs)
         };
 
         _sectionsR = new FilterSection[]
         {
-            new FilterSection(f.Tau1, targetCurve.Tau1, fs),
-            new FilterSection(targetCurve.Tau2, f.Tau2, fs),
-            new FilterSection(f.Tau3, targetCurve.Tau3, fs)
+            new FilterSection(riaa.Tau1, targetCurve.Tau1, fs),
+            new FilterSection(targetCurve.Tau2, riaa.Tau2, fs),
+            new FilterSection(riaa.Tau3, targetCurve.Tau3, fs)
         };
 
         // Normalize the gain so that the correction is unity at 1 kHz.
         double omega = 2 * Math.PI * 1000.0;
-        double gainRiaaCurve = 1.0;
-        gainRiaaCurve *= SectionGainAtFreq(f.Tau1, targetCurve.Tau1, omega);
-        gainRiaaCurve *= SectionGainAtFreq(targetCurve.Tau2, f.Tau2, omega);
-        gainRiaaCurve *= SectionGainAtFreq(f.Tau3, targetCurve.Tau3, omega);
-        _gainNormalize = (float)(1.0 / gainRiaaCurve);
+        double gainAt1kHz = 1.0;
+        gainAt1kHz *= SectionGainAtFreq(riaa.Tau1, targetCurve.Tau1, omega);
+        gainAt1kHz *= SectionGainAtFreq(targetCurve.Tau2, riaa.Tau2, omega);
+        gainAt1kHz *= SectionGainAtFreq(riaa.Tau3, targetCurve.Tau3, omega);
+        _gainNormalize = (float)(1.0 / gainAt1kHz);
     }
 
     public int Read(byte[] buffer, int offset, int count)
@@ -87,9 +87,9 @@ internal sealed class VinylEqProvider : IWaveProvider
 
     private static double SectionGainAtFreq(double tauNum, double tauDen, double omega)
     {
-        double log_num = Math.Sqrt(1 + omega * omega * tauNum * tauNum);
-        double log_den = Math.Sqrt(1 + omega * omega * tauDen * tauDen);
-        return log_num / log_den;
+        double magnitudeNum = Math.Sqrt(1 + omega * omega * tauNum * tauNum);
+        double magnitudeDen = Math.Sqrt(1 + omega * omega * tauDen * tauDen);
+        return magnitudeNum / magnitudeDen;
     }
 
     private sealed class FilterSection
