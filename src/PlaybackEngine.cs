@@ -356,7 +356,7 @@ internal sealed class PlaybackEngine : IDisposable
         Stream? pcmStream = null;
         try
         {
-            pcmStream = await ParseWavHeaderAsync(pipe, _cts.Token);
+            pcmStream = await ParseWavHeaderAsync(pipe, token);
         }
         catch (OperationCanceledException) { return; }
         catch
@@ -385,21 +385,21 @@ internal sealed class PlaybackEngine : IDisposable
             byte[] buffer = new byte[16384];
             try
             {
-                while (!_cts.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
-                    int read = await pcmStream.ReadAsync(buffer, 0, buffer.Length, _cts.Token);
+                    int read = await pcmStream.ReadAsync(buffer, 0, buffer.Length, token);
                     if (read <= 0) break;
                     while (_ffmpegBuffer is not null
                            && _ffmpegBuffer.BufferedBytes > _ffmpegBuffer.BufferLength * 3 / 4
-                           && !_cts.IsCancellationRequested)
+                           && !token.IsCancellationRequested)
                     {
-                        await Task.Delay(10, _cts.Token);
+                        await Task.Delay(10, token);
                     }
-                    if (_ffmpegBuffer is null || _cts.IsCancellationRequested) break;
+                    if (_ffmpegBuffer is null || token.IsCancellationRequested) break;
                     _ffmpegBuffer.AddSamples(buffer, 0, read);
                 }
-                while (!_cts.IsCancellationRequested && _ffmpegBuffer?.BufferedBytes > 0)
-                    await Task.Delay(50, _cts.Token);
+                while (!token.IsCancellationRequested && _ffmpegBuffer?.BufferedBytes > 0)
+                    await Task.Delay(50, token);
                 if (!token.IsCancellationRequested && CurrentState == State.Playing)
                 {
                     CurrentState = State.Stopped;   // 네이티브 모드의 PlaybackStopped처럼 끝에서 정지
